@@ -112,13 +112,13 @@ public class MineRock : MonoBehaviour
         return true;
     }
 
-    /// <summary>On the owner only: takes the hit's pickaxe damage off one area, kept in the ZDO as
-    /// "Health" + index; an area at 0 is hidden and drops its items.</summary>
+    /// <summary>Takes the hit's pickaxe damage off one area, kept in the ZDO as "Health" + index;
+    /// an area at 0 is hidden and drops its items.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Hit(long sender, HitData hit, int hitAreaIndex)
     {
         ZNetView nview = GetComponent<ZNetView>();
-        if (!nview.IsValid() || !nview.IsOwner() || hitAreaIndex < 0 || hitAreaIndex >= m_hitAreas.Length)
+        if (!nview.IsValid() || hitAreaIndex < 0 || hitAreaIndex >= m_hitAreas.Length)
             return;
         if (hit.m_toolTier < m_minToolTier)
             return;
