@@ -10,15 +10,12 @@ public class HitData
     {
         Undefined,
         PlayerHit,
-        EnemyHit,
         Structural,
     }
 
     public enum DamageModifier
     {
         Normal,
-        Resistant,
-        Weak,
         Immune,
     }
 

@@ -114,8 +114,6 @@ namespace UnityEngine
 
         public Transform transform => (Transform)m_components[0];
 
-        public bool activeSelf => m_activeSelf;
-
         public bool activeInHierarchy => m_activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public void SetActive(bool value) => m_activeSelf = value;
@@ -172,11 +170,7 @@ namespace UnityEngine
         public Transform parent;
     }
 
-    public class Behaviour : Component
-    {
-    }
-
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
         /// <summary>Runs the routine at once up to its first yield; the frame loop steps it from there.</summary>
         public Coroutine StartCoroutine(IEnumerator routine)
