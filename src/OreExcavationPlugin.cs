@@ -534,9 +534,7 @@ namespace OreExcavation
                 // that same list.
                 rawTargets.Sort(delegate (ChunkTarget a, ChunkTarget b)
                 {
-                    Vector3 da = b.WorldPos - startOrigin;
-                    float sb = da.sqrMagnitude;
-                    return sb.CompareTo((a.WorldPos - startOrigin).sqrMagnitude);
+                    return (b.WorldPos - startOrigin).sqrMagnitude.CompareTo((a.WorldPos - startOrigin).sqrMagnitude);
                 });
                 return rawTargets;
             }
@@ -1168,9 +1166,7 @@ namespace OreExcavation
             {
                 rawItems.Sort(delegate (MineRockAreaWorkItem a, MineRockAreaWorkItem b)
                 {
-                    Vector3 da = b.WorldPos - origin;
-                    float sb = da.sqrMagnitude;
-                    return sb.CompareTo((a.WorldPos - origin).sqrMagnitude);
+                    return (b.WorldPos - origin).sqrMagnitude.CompareTo((a.WorldPos - origin).sqrMagnitude);
                 });
                 return rawItems;
             }
@@ -1412,9 +1408,7 @@ namespace OreExcavation
             {
                 validNeighbors.Sort(delegate (Destructible a, Destructible b)
                 {
-                    Vector3 da = b.transform.position - originPos;
-                    float sb = da.sqrMagnitude;
-                    return sb.CompareTo((a.transform.position - originPos).sqrMagnitude);
+                    return (b.transform.position - originPos).sqrMagnitude.CompareTo((a.transform.position - originPos).sqrMagnitude);
                 });
                 return validNeighbors;
             }
