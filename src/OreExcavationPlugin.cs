@@ -442,7 +442,7 @@ namespace OreExcavation
             {
                 Weapon = weapon,
                 LocalizedWeaponName = localWeaponName,
-                ToolTier = Mathf.Max(weapon.m_shared.m_toolTier, (int)hit.m_toolTier),
+                ToolTier = Mathf.Max(weapon.m_shared.m_toolTier, hit.m_toolTier),
                 PickaxeDamage = pickaxeDmg,
                 SkillFactor = Mathf.Clamp01(player.GetSkillFactor(Skills.SkillType.Pickaxes)),
                 Cheated = cheated,
